@@ -22,6 +22,15 @@ namespace Mo.Gov.LanviZo.Pkcs11
 		public const int CKR_CANCEL = 1;
 
 		/// <summary>
+		/// PKCS11H_BOOL true.
+		/// </summary>
+		public const int TRUE = 1;
+		/// <summary>
+		/// PKCS11H_BOOL false.
+		/// </summary>
+		public const int FALSE = 0;
+
+		/// <summary>
 		/// Automatic private mode mask.
 		/// </summary>
 		public const int PKCS11H_PRIVATEMODE_MASK_AUTO = 0;

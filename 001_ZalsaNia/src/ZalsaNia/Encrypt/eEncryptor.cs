@@ -7,7 +7,7 @@ namespace ZalsaNia.Encrypt
     /// <summary>
     /// Thin front end that passes every file and data call straight on to eEncryptorAPI.
     /// </summary>
-    public class eEncryptor
+    public partial class eEncryptor
     {
 
         private eEncryptorAPI eAPI;
