@@ -95,10 +95,9 @@ namespace eCryptoUI
                 }
                 else if (ext.Oid.Value.Equals("2.5.29.32")) ////2.5.29.32 = Certificate Policies
                 {
-                    String msg = ext.Format(false);
-                    // This is a substring match on the formatted policy text, so any policy OID
-                    // that begins with these digits also passes.
-                    if (msg.Contains("1.3.6.1.4.1.15108"))
+                    // The policy text is matched on Windows and its DER bytes on Mono, so any
+                    // policy OID that begins with these digits also passes.
+                    if (ZalsaNia.Encrypt.eEncryptorAPI.hasZalsaNiaPolicy(ext))
                     {
                         blZalsania = true;
                     }

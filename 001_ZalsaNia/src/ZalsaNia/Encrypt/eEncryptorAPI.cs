@@ -53,9 +53,7 @@ namespace ZalsaNia.Encrypt {
                         hasKeyEncipherment = true;
                     }
                 }else if (extension.Oid.Value.Equals("2.5.29.32")) {
-                    String formattedPolicies = extension.Format(false);
-
-                    if (formattedPolicies.Contains("1.3.6.1.4.1.15108")) {
+                    if (hasZalsaNiaPolicy(extension)) {
                         hasZalsaNiaOID = true;
                     }
                 }
@@ -82,6 +80,13 @@ namespace ZalsaNia.Encrypt {
                 }
             }
             return false;
+        }
+
+        // Windows formats the certificate policies as text, Mono as hex bytes: the OID
+        // 1.3.6.1.4.1.15108 is looked for in both, in DER its bytes are 2B 06 01 04 01 F6 04
+        internal static Boolean hasZalsaNiaPolicy(X509Extension policies) {
+            return policies.Format(false).Contains("1.3.6.1.4.1.15108")
+                || BitConverter.ToString(policies.RawData).Contains("2B-06-01-04-01-F6-04");
         }
 
         // to setup the certificate from smart card with a given cert SN
@@ -120,7 +125,7 @@ namespace ZalsaNia.Encrypt {
         internal static bool ZalsaNiaDecryptCertFilter(X509Certificate2 certificate) {
             bool isOk = false;
             // Verify the cert is exist
-            if (certificate != null && certificate.SerialNumber == eEncryptorAPI.DecCert.SerialNumber)
+            if (certificate != null && certificate.SerialNumber == eEncryptorAPI.DecCertSN)
             {
                 isOk = true;
             }
@@ -526,6 +531,16 @@ namespace ZalsaNia.Encrypt {
         
         // encrypt a file with a given cert 
         internal void EncryptFile(string inFile, string outFile, string encrypt_cert_path) {
+            EncryptFile(inFile, outFile, encrypt_cert_path, null);
+        }
+
+        // encrypt a file with a given cert from the store
+        internal void EncryptFile(string inFile, string outFile, X509Certificate2 cert) {
+            EncryptFile(inFile, outFile, null, cert);
+        }
+
+        // encrypt a file with the cert given, or else the one at encrypt_cert_path
+        private void EncryptFile(string inFile, string outFile, string encrypt_cert_path, X509Certificate2 cert) {
               
             //chk the inFile exts is not e7e
             if(chkextE7E(inFile)){
@@ -548,9 +563,9 @@ namespace ZalsaNia.Encrypt {
                 this.outFile = outFile;
 
 
-                if (isCert(encrypt_cert_path))
+                if (cert != null || isCert(encrypt_cert_path))
                 {
-                    X509Certificate2 X509cert = new X509Certificate2(encrypt_cert_path);
+                    X509Certificate2 X509cert = cert ?? new X509Certificate2(encrypt_cert_path);
 
                     if (chkValidCert(X509cert))
                     {
@@ -585,14 +600,11 @@ namespace ZalsaNia.Encrypt {
 
             if (newDecCert)
             {
+                DecCert = null;
                 setValidDecCertFromSN(DecCertSN);
                 if (DecCert != null)
                 {
                     rsaPrivateKey = CertUtils.Login(DecCert.PrivateKey, Pin, KeyNumber.Exchange);
-                }
-                else
-                {
-                    throw new System.NullReferenceException("Error: System cannot find a valid smart card, or the drivers of the smartcard and its reader are not installed");
                 }
             }
 
@@ -613,7 +625,12 @@ namespace ZalsaNia.Encrypt {
             {
                 if (HasPkcs11DecKey())
                 {
-                    DecryptFile_SysGillo();
+                    // the card session is released, or pkcs11-helper's threads keep the process alive
+                    try {
+                        DecryptFile_SysGillo();
+                    } finally {
+                        p11.Pkcs11Wrapper.Dispose();
+                    }
                 }else{
                     Console.WriteLine("Error: System cannot find a valid smart card, or the drivers of the smartcard and its reader are not installed");
                 }
@@ -649,6 +666,16 @@ namespace ZalsaNia.Encrypt {
             this.inFile = inFile;
             this.outFile = outFile;
 
+            readDecCertSN(inFile);
+
+            if (Pin == null || Pin.Equals(""))
+            {
+                throw new System.NullReferenceException("Error: Smart Card PIN must not empty!");
+            }
+        }
+
+        // check the file is .e7e with a valid header and read the recipient's cert SN
+        private void readDecCertSN(string inFile){
             if(!chkextE7E(inFile)){
                 throw new CryptographicException("Error: the file's extension is not e7e, the program will not decrypt this kind of extension file");
             }
@@ -659,11 +686,36 @@ namespace ZalsaNia.Encrypt {
             if (DecCertSN == null || DecCertSN.Equals("")) {
                 throw new System.NullReferenceException("Error: The encrypted file is not valid!");
             }
+        }
 
-            if (Pin == null || Pin.Equals(""))
-            {
-                throw new System.NullReferenceException("Error: Smart Card PIN must not empty!");
+        // which DecryptFile fits the file: 1 the store's key, 2 a smart card, 3 a PFX file
+        internal int selectDecryptedMethod(string src) {
+            readDecCertSN(src);
+            inFile = src;
+            foreach (X509Certificate2 c in CertUtils.ListX509StoreCertificates(StoreName.My, CertUtils.HasPrivateKeyCertFilter)) {
+                if (c.SerialNumber == DecCertSN) {
+                    return CertUtils.NotMicrosoftCspCertFilter(c) ? 2 : 1;
+                }
             }
+            if (HasPkcs11DecKey()) {
+                p11.Pkcs11Wrapper.Dispose();
+                p11 = null;
+                return 2;
+            }
+            return 3;
+        }
+
+        // decrypt the file kept by selectDecryptedMethod with the method it gave
+        internal bool Decrypt(int type, string dest, string pfx, string PIN) {
+            DateTime before = File.GetLastWriteTimeUtc(dest);
+            if (type == 1) {
+                DecryptFile(inFile, dest);
+            } else if (type == 2) {
+                DecryptFile(inFile, dest, PIN);
+            } else {
+                DecryptFile(inFile, dest, pfx, PIN);
+            }
+            return File.Exists(dest) && File.GetLastWriteTimeUtc(dest) != before;
         }
 
         // dencode the header

@@ -37,9 +37,9 @@ namespace Mo.Gov.DALRINOR.zalsaNiaCrypto
                     {
                         // A default name for "C:\a\b.txt" is "C:\a\b_encrypted.txt", next to the
                         // input.
-                        outFile = Path.GetDirectoryName(inFile) + @"\"
-                            + Path.GetFileNameWithoutExtension(inFile)
-                            + "_encrypted" + Path.GetExtension(inFile);
+                        outFile = Path.Combine(Path.GetDirectoryName(inFile),
+                            Path.GetFileNameWithoutExtension(inFile)
+                            + "_encrypted" + Path.GetExtension(inFile));
                     }
                     // chkOutFile returns "" when the target exists without -f, is a folder, or
                     // cannot be created. In that case the file is skipped and nothing else is
@@ -67,8 +67,8 @@ namespace Mo.Gov.DALRINOR.zalsaNiaCrypto
                             // Folder results always go to "<folder>\output\" and keep the source
                             // file's name plus "_encrypted". Any -o value is not used on this
                             // path.
-                            outFile = inFile + @"\output\" + Path.GetFileNameWithoutExtension(file)
-                            + "_encrypted" + Path.GetExtension(file);
+                            outFile = Path.Combine(inFile, "output", Path.GetFileNameWithoutExtension(file)
+                            + "_encrypted" + Path.GetExtension(file));
                             outFile = chkOutFile(outFile);
 
                             if (outFile != "")
@@ -101,9 +101,9 @@ namespace Mo.Gov.DALRINOR.zalsaNiaCrypto
                         // Drops the ".e7e" (or any last) extension first, so "C:\a\b.txt.e7e"
                         // becomes "C:\a\b_decrypted.txt".
                         string tmpfile = rmFileLastExtE7E(inFile);
-                        outFile = Path.GetDirectoryName(tmpfile) + @"\"
-                                + Path.GetFileNameWithoutExtension(tmpfile)
-                                + "_decrypted" + Path.GetExtension(tmpfile);
+                        outFile = Path.Combine(Path.GetDirectoryName(tmpfile),
+                                Path.GetFileNameWithoutExtension(tmpfile)
+                                + "_decrypted" + Path.GetExtension(tmpfile));
                     }
                     outFile = chkOutFile(outFile);
 
@@ -134,8 +134,8 @@ namespace Mo.Gov.DALRINOR.zalsaNiaCrypto
                             // Each file in the folder maps to
                             // "<folder>\output\<name>_decrypted<ext>", using the name left after
                             // rmFileLastExtE7E.
-                            outFile = inFile + @"\output\" + Path.GetFileNameWithoutExtension(tmpfile)
-                                    + "_decrypted" + Path.GetExtension(tmpfile);
+                            outFile = Path.Combine(inFile, "output", Path.GetFileNameWithoutExtension(tmpfile)
+                                    + "_decrypted" + Path.GetExtension(tmpfile));
                             outFile = chkOutFile(outFile);
                             if (outFile != "")
                             {
@@ -173,9 +173,9 @@ namespace Mo.Gov.DALRINOR.zalsaNiaCrypto
                     if (outFile == "")
                     {
                         string tmpfile = rmFileLastExtE7E(inFile);
-                        outFile = Path.GetDirectoryName(tmpfile) + @"\"
-                                + Path.GetFileNameWithoutExtension(tmpfile)
-                                + "_decrypted" + Path.GetExtension(tmpfile);
+                        outFile = Path.Combine(Path.GetDirectoryName(tmpfile),
+                                Path.GetFileNameWithoutExtension(tmpfile)
+                                + "_decrypted" + Path.GetExtension(tmpfile));
                     }
                     outFile = chkOutFile(outFile);
 
@@ -196,8 +196,8 @@ namespace Mo.Gov.DALRINOR.zalsaNiaCrypto
                         foreach (string file in files)
                         {
                             tmpfile = rmFileLastExtE7E(file);
-                            outFile = inFile + @"\output\" + Path.GetFileNameWithoutExtension(tmpfile)
-                                    + "_decrypted" + Path.GetExtension(tmpfile);
+                            outFile = Path.Combine(inFile, "output", Path.GetFileNameWithoutExtension(tmpfile)
+                                    + "_decrypted" + Path.GetExtension(tmpfile));
                             outFile = chkOutFile(outFile);
                             if (outFile != "")
                             {
@@ -587,7 +587,7 @@ namespace Mo.Gov.DALRINOR.zalsaNiaCrypto
         {
             try
             {
-                string subPath = path + @"\output";
+                string subPath = Path.Combine(path, "output");
                 if (Directory.Exists(subPath))
                 {
                     if (overwriteFile)
@@ -612,13 +612,14 @@ namespace Mo.Gov.DALRINOR.zalsaNiaCrypto
         }
 
         /// <summary>
-        /// A path that starts with '\' or '/' is taken as relative to the working directory. The
-        /// path must not be empty, because Substring(0, 1) throws on an empty string.
+        /// Where '\' is the separator, a path that starts with '\' or '/' is taken as relative to the
+        /// working directory; elsewhere '/' starts a full path. The path must not be empty,
+        /// because Substring(0, 1) throws on an empty string.
         /// </summary>
         private string chekRelativePath(string filename, string fileType)
         {
             string infilename = "";
-            if (filename.Substring(0, 1) == "\\" || filename.Substring(0, 1) == "/")
+            if (Path.DirectorySeparatorChar == '\\' && (filename.Substring(0, 1) == "\\" || filename.Substring(0, 1) == "/"))
             {
                 filename = Environment.CurrentDirectory + filename;
             }
@@ -669,11 +670,11 @@ namespace Mo.Gov.DALRINOR.zalsaNiaCrypto
                 {
                     if (Environment.CurrentDirectory != "")
                     {
-                        outFile = Environment.CurrentDirectory + @"\" + outFile;
+                        outFile = Path.Combine(Environment.CurrentDirectory, outFile);
                         return chkOutFile(outFile);
                     }
                 }
-                else if (outFile.Substring(0, 1) == "\\" || outFile.Substring(0, 1) == "/")
+                else if (Path.DirectorySeparatorChar == '\\' && (outFile.Substring(0, 1) == "\\" || outFile.Substring(0, 1) == "/"))
                 {
                     if (Environment.CurrentDirectory != "")
                     {
