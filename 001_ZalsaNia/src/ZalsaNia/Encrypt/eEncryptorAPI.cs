@@ -288,7 +288,8 @@ namespace ZalsaNia.Encrypt {
                     byte[] decryptedKey = rsaPrivateKey.Decrypt(encryptedKey, false);
                     DecryptFileFunc(decryptedKey, aesManagedIV);
                 }
-                catch (CryptographicException)
+                // on Mono a wrong key may give back a key of a wrong size instead of failing
+                catch (Exception e) when (e is CryptographicException || e is ArgumentException)
                 {
                     throw new System.Security.Cryptography.CryptographicException("Error: It's not a valid certificate to decrypt the file: " + inFile);
                 } 
