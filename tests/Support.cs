@@ -22,7 +22,7 @@ namespace Security.Tests
         static readonly Lazy<string> store = new Lazy<string>(MakeStore);
 
         /// <summary>good, card and twin (the card's serial, another key) pass chkValidCert; expired and nopolicy fail;
-        /// rootissued passes but is issued by the root that getP7BP7CCert leaves out.</summary>
+        /// rootissued passes but is issued by the root that getP7BP7CCert leaves out; list.p7b holds good, expired, rootissued, card.</summary>
         public static string Cert(string name) => Path.Combine(certs.Value, name);
 
         public static X509Certificate2 X509(string name) => new X509Certificate2(Cert(name + ".cer"));
@@ -90,16 +90,15 @@ namespace Security.Tests
 pfx() { openssl pkcs12 -export -inkey $1.key -in $1.pem -out $1.pfx -passout pass:" + PfxPassword + @" -certpbe PBE-SHA1-3DES -keypbe PBE-SHA1-3DES -macalg sha1; }
 cert() { openssl req -x509 -new -newkey rsa:2048 -nodes -keyout $1.key -out $1.pem -set_serial $2 -days 365 -subj /CN=$1 -config x.cnf -extensions $3 2>/dev/null; openssl x509 -in $1.pem -outform DER -out $1.cer; pfx $1; }
 cert good 0x1001 good; cert card 0x1002 good; cert twin 0x1002 good; cert nopolicy 0x1003 nopolicy
-cert root 0x1004 root
+openssl req -x509 -new -newkey rsa:2048 -nodes -keyout root.key -out root.pem -set_serial 0x1004 -days 365 -subj ""/CN=zalsaNia Root Certification Authority (G03)"" -config x.cnf -extensions root 2>/dev/null
 openssl req -new -newkey rsa:2048 -nodes -keyout rootissued.key -out rootissued.csr -subj /CN=rootissued -config x.cnf 2>/dev/null
 openssl x509 -req -in rootissued.csr -CA root.pem -CAkey root.key -set_serial 0x1005 -days 365 -extfile x.cnf -extensions good -out rootissued.pem 2>/dev/null
-openssl x509 -in rootissued.pem -outform DER -out rootissued.cer
+openssl x509 -in rootissued.pem -outform DER -out rootissued.cer; pfx rootissued
 touch index.txt; echo 1006 > serial
 openssl req -new -newkey rsa:2048 -nodes -keyout expired.key -out expired.csr -subj /CN=expired -config x.cnf 2>/dev/null
 openssl ca -batch -selfsign -keyfile expired.key -in expired.csr -startdate 20200101000000Z -enddate 20200201000000Z -config x.cnf -extensions good -out expired.pem -notext 2>/dev/null
 openssl x509 -in expired.pem -outform DER -out expired.cer
 openssl crl2pkcs7 -nocrl -certfile good.pem -certfile expired.pem -certfile rootissued.pem -certfile card.pem -outform DER -out list.p7b", dir);
-            File.WriteAllText(Path.Combine(dir, "root.name"), "zalsaNia Root Certification Authority (G03)");
             return dir;
         }
 

@@ -139,7 +139,17 @@ namespace eCryptoUI
             X509Certificate2Collection list;
 
             list = new X509Certificate2Collection();
-            list.Import(filename);
+            try
+            {
+                list.Import(filename);
+            }
+            catch (System.Security.Cryptography.CryptographicException)
+            {
+                // Mono's Import reads no PKCS#7 list; its SignedCms reads the DER one.
+                System.Security.Cryptography.Pkcs.SignedCms cms = new System.Security.Cryptography.Pkcs.SignedCms();
+                cms.Decode(System.IO.File.ReadAllBytes(filename));
+                list = cms.Certificates;
+            }
 
             foreach (X509Certificate2 x509 in list)
             {
