@@ -15,6 +15,7 @@ namespace Mo.Gov.LanviZo.Pkcs11
 			Text = "PIN request";
 			panel.Controls.Add(passwordBox);
 			panel.Controls.SetChildIndex(passwordBox, 1);
+			ActiveControl = passwordBox;
 		}
 
 		public string Password
