@@ -105,13 +105,15 @@ namespace Mo.Gov.LanviZo.Pkcs11 {
 			}
 		}
 		/// <summary>
-		/// The setter forwards the level to the native library immediately.
+		/// The setter forwards the level to the native library immediately once it is
+		/// initialized; pkcs11-helper 1.29 aborts on a level set before that, and Init applies it.
 		/// </summary>
 		public uint LogLevel {
 			get { return _logLevel; }
 			set {
 				_logLevel = value;
-				Pkcs11.pkcs11h_setLogLevel (value);
+				if (initialized)
+					Pkcs11.pkcs11h_setLogLevel (value);
 			}
 		}
 
@@ -788,7 +790,8 @@ namespace Mo.Gov.LanviZo.Pkcs11 {
 		protected virtual void Dispose(bool disposing) {
 			if (!freeing) {
 				freeing = true;
-				if (_certs == IntPtr.Zero) {
+				// a wrapper whose Init failed has no library to ask: pkcs11-helper aborts the process
+				if (initialized && _certs == IntPtr.Zero) {
 					LoadCertificates(true, IntPtr.Zero);
 				}
 				FreeCertificates();
