@@ -68,6 +68,14 @@ namespace eCryptoUI
             if (src == "")
                 return;
             X509Cert.getValidCerts();
+            EncryptForListedCert(src);
+        }
+
+        /// <summary>
+        /// Encrypts src for the certificate chosen from the list X509Cert holds.
+        /// </summary>
+        private void EncryptForListedCert(string src)
+        {
             X509Certificate2 x509 = X509Cert.selectCert();
             string dest = x509 == null ? "" : ChooseOutput(src);
             if (dest != "")
@@ -84,10 +92,7 @@ namespace eCryptoUI
             if (ext == ".p7b" || ext == ".p7c")
             {
                 X509Cert.getP7BP7CCert(cert);
-                X509Certificate2 x509 = X509Cert.selectCert();
-                string dest = x509 == null ? "" : ChooseOutput(src);
-                if (dest != "")
-                    encryptor.Encrypt(src, dest, x509);
+                EncryptForListedCert(src);
             }
             else if (!encryptor.chkValidCert(new X509Certificate2(cert)))
             {
