@@ -88,8 +88,10 @@ namespace Security.Tests
                 "[root]\nbasicConstraints=critical,CA:true\nkeyUsage=keyCertSign\n");
             Sh(@"
 pfx() { openssl pkcs12 -export -inkey $1.key -in $1.pem -out $1.pfx -passout pass:" + PfxPassword + @" -certpbe PBE-SHA1-3DES -keypbe PBE-SHA1-3DES -macalg sha1; }
-cert() { openssl req -x509 -new -newkey rsa:2048 -nodes -keyout $1.key -out $1.pem -set_serial $2 -days 365 -subj /CN=$1 -config x.cnf -extensions $3 2>/dev/null; openssl x509 -in $1.pem -outform DER -out $1.cer; pfx $1; }
-cert good 0x1001 good; cert card 0x1002 good; cert twin 0x1002 good; cert nopolicy 0x1003 nopolicy
+cert() { [ -f $1.key ] || openssl genrsa -out $1.key 2048 2>/dev/null; openssl req -x509 -new -key $1.key -out $1.pem -set_serial $2 -days 365 -subj /CN=$1 -config x.cnf -extensions $3 2>/dev/null; openssl x509 -in $1.pem -outform DER -out $1.cer; pfx $1; }
+# Mono's store drops a key one of whose private parts (D, P, Q, DP, DQ, InverseQ) is shorter than its full length
+storekey() { until [ ""$(openssl rsa -in $1.key -traditional -outform DER 2>/dev/null | openssl asn1parse -inform DER | sed -n 5,10p | grep -cE ""l= *(12[89]|25[67]) "")"" = 6 ]; do openssl genrsa -out $1.key 2048 2>/dev/null; done; }
+storekey good; cert good 0x1001 good; cert card 0x1002 good; cert twin 0x1002 good; cert nopolicy 0x1003 nopolicy
 openssl req -x509 -new -newkey rsa:2048 -nodes -keyout root.key -out root.pem -set_serial 0x1004 -days 365 -subj ""/CN=zalsaNia Root Certification Authority (G03)"" -config x.cnf -extensions root 2>/dev/null
 openssl req -new -newkey rsa:2048 -nodes -keyout rootissued.key -out rootissued.csr -subj /CN=rootissued -config x.cnf 2>/dev/null
 openssl x509 -req -in rootissued.csr -CA root.pem -CAkey root.key -set_serial 0x1005 -days 365 -extfile x.cnf -extensions good -out rootissued.pem 2>/dev/null
