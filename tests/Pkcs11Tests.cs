@@ -41,6 +41,7 @@ namespace Security.Tests
         public void ListsTokensAndCertificatesAndLogs()
         {
             List<string> log = new List<string>();
+            int disposing;
             _ = CardDir;
             using (Pkcs11Wrapper wrapper = new Pkcs11Wrapper())
             {
@@ -50,8 +51,15 @@ namespace Security.Tests
                 Pkcs11TokenInfo card = wrapper.GetTokens().Single(t => t.Label.Trim() == "card");
                 Assert.Equal("SoftHSM v2", card.Model.Trim());
                 Assert.Equal(new[] { X509("card").SerialNumber }, wrapper.GetCertificates(card).Select(c => c.SerialNumber));
+
+                // the free slot's token holds no certificate, and its list is its own
+                Pkcs11TokenInfo empty = wrapper.GetTokens().Single(t => t.Label.Trim() == "");
+                wrapper.LoadCertificates(empty.TokenId);
+                Assert.Null(wrapper.GetCertificates(empty));
+                disposing = log.Count;
             }
             Assert.NotEmpty(log);
+            Assert.DoesNotContain(log.Skip(disposing), m => m.Contains("enumCertificateIds"));
         }
 
         [Fact]

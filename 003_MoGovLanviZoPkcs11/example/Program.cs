@@ -35,7 +35,7 @@ namespace Pkcs11Example
                     X509Certificate2[] certs = wrapper.GetCertificates(token);
                     foreach (X509Certificate2 c in certs ?? new X509Certificate2[0])
                         Console.WriteLine("  certificate: " + c.Subject + ", serial " + c.SerialNumber);
-                    // every token lists the certificates loaded first, so the card is the first token with a label
+                    // a token's list, once loaded, is shown again for the tokens after it, so the card is the first token with a label
                     if (card == null && token.Label.Trim() != "" && certs != null && certs.Length > 0)
                     {
                         card = token;

@@ -143,6 +143,8 @@ namespace Mo.Gov.LanviZo.Pkcs11 {
 			if (f.ShowDialog () == DialogResult.OK) {
 				handlerProcessed = true;
 			}
+			this.SlotEvent -= new SlotEventCallbackHandler (f.SlotEvent);
+			f.Dispose ();
 		}
 
 		/// <summary>
@@ -163,6 +165,8 @@ namespace Mo.Gov.LanviZo.Pkcs11 {
 			} else {
 				pin = null;
 			}
+			this.SlotEvent -= new SlotEventCallbackHandler (f.SlotEvent);
+			f.Dispose ();
 		}
 
 		/// <summary>
@@ -445,7 +449,7 @@ namespace Mo.Gov.LanviZo.Pkcs11 {
 				}
 			}
 
-			if (Pkcs11.pkcs11h_certificate_enumCertificateIds (
+			else if (Pkcs11.pkcs11h_certificate_enumCertificateIds (
 					reload ? 2u : 0u,
 					IntPtr.Zero,
 					3u,
@@ -531,6 +535,7 @@ namespace Mo.Gov.LanviZo.Pkcs11 {
 				IntPtr.Zero,
 				ref sigMax
 				)) != Pkcs11.CKR_OK) {
+				Pkcs11.pkcs11h_certificate_freeCertificate (pkcs11Cert);
 				// The code treats return value 1 as a cancelled prompt and reports it separately
 				// from other errors.
 				if (rv == 1u) {
@@ -550,6 +555,8 @@ namespace Mo.Gov.LanviZo.Pkcs11 {
 				sigPtr,
 				ref sigMax
 				)) != Pkcs11.CKR_OK) {
+				Marshal.FreeCoTaskMem(sigPtr);
+				Pkcs11.pkcs11h_certificate_freeCertificate (pkcs11Cert);
 				if (rv == 1u) {
 					throw new Pkcs11Exception("Cancelled by the user");
 				} else {
@@ -639,6 +646,7 @@ namespace Mo.Gov.LanviZo.Pkcs11 {
 				IntPtr.Zero,
 				ref plainMax
 				)) != Pkcs11.CKR_OK) {
+				Pkcs11.pkcs11h_certificate_freeCertificate (pkcs11Cert);
 				if (rv == 1u) {
 					throw new Pkcs11Exception("Cancelled by the user");
 				} else {
@@ -656,6 +664,8 @@ namespace Mo.Gov.LanviZo.Pkcs11 {
 				plainPtr,
 				ref plainMax
 				)) != Pkcs11.CKR_OK) {
+				Marshal.FreeCoTaskMem(plainPtr);
+				Pkcs11.pkcs11h_certificate_freeCertificate (pkcs11Cert);
 				if (rv == 1u) {
 					throw new Pkcs11Exception("Cancelled by the user");
 				} else {
@@ -790,10 +800,6 @@ namespace Mo.Gov.LanviZo.Pkcs11 {
 		protected virtual void Dispose(bool disposing) {
 			if (!freeing) {
 				freeing = true;
-				// a wrapper whose Init failed has no library to ask: pkcs11-helper aborts the process
-				if (initialized && _certs == IntPtr.Zero) {
-					LoadCertificates(true, IntPtr.Zero);
-				}
 				FreeCertificates();
 				Terminate ();
 			}

@@ -76,7 +76,7 @@ namespace ZalsaNia.ESignPdf.Utils
 
                 foreach (Pkcs11TokenInfo tokenInfo in tokenInfoArray)
                 {
-                    certificates.AddRange(wrapper.GetCertificates(tokenInfo));
+                    certificates.AddRange(wrapper.GetCertificates(tokenInfo) ?? new X509Certificate2[0]);
                 }
             }
             catch (Pkcs11Exception)
