@@ -14,7 +14,8 @@ namespace Security.Tests
     /// <summary>eCryptoUI's jobs through the code behind its window, as the window calls it.</summary>
     public class UiTests
     {
-        readonly eEncryptor encryptor = new eEncryptor();
+        // one for all the tests, as the window holds one: a dropped one's finalizer closes the store they share
+        static readonly eEncryptor encryptor = new eEncryptor();
 
         static string Plain(string dir, string text)
         {
