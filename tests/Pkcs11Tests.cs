@@ -190,8 +190,11 @@ namespace Security.Tests
 
                 string notADriver = Path.Combine(Environment.CurrentDirectory, "not-a-driver.so");
                 File.WriteAllText(notADriver, "no");
+                // OpenSC's driver loads and, with no reader, lists no token
+                string noToken = Directory.GetDirectories("/usr/lib").Select(d => Path.Combine(d, "opensc-pkcs11.so")).First(File.Exists);
                 _ = CardDir;
                 factory.AddDriverPath("SoftHSM", SoftHsmModule);
+                factory.AddDriverPath("OpenSC", noToken);
                 factory.AddDriverPath("Broken", notADriver);
                 Pkcs11Service service = factory.GetPkcs11Service(Pin);
                 Assert.Equal(notADriver, factory.ExceptionList.Single().Key);

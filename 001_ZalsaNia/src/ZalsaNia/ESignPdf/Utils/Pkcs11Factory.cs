@@ -71,9 +71,9 @@ namespace ZalsaNia.ESignPdf.Utils
                     else if ((this.pkcs11Service != null) && (this.pkcs11Service.Pkcs11Wrapper != null))
                     {
                         // A driver that loads but finds no certificates is released before the
-                        // next one is tried; pkcs11Service still points at it, so the method can
-                        // return a disposed service.
+                        // next one is tried, and is not returned or released again.
                         this.pkcs11Service.Pkcs11Wrapper.Dispose();
+                        this.pkcs11Service = null;
                     }
                 }
                 catch (Exception ex)
@@ -89,8 +89,7 @@ namespace ZalsaNia.ESignPdf.Utils
                 }
             }
 
-            // Null only when no listed driver file exists or the last attempt failed before the
-            // service was assigned.
+            // Null when no listed driver yields a certificate.
             if (this.pkcs11Service == null)
             {
                 Console.WriteLine("Error: Smart card not found(Card not inserted / Invalid driver path / etc...)");
@@ -102,6 +101,10 @@ namespace ZalsaNia.ESignPdf.Utils
 
         internal void Dispose(){
 
+            if ((this.pkcs11Service != null) && (this.pkcs11Service.Pkcs11Wrapper != null))
+            {
+                this.pkcs11Service.Pkcs11Wrapper.Dispose();
+            }
             this.Reset();
         }
     }

@@ -42,9 +42,17 @@ namespace ZalsaNia.ESignPdf.Utils
             this.driverPath = driverPath;
             this.wrapper = new Pkcs11Wrapper();
             // Init runs before SetPin so the PIN handler is attached to a wrapper that already has
-            // its driver loaded.
-            this.wrapper.Init(this.ProviderName, this.DriverPath);
-            SetPin(pin);
+            // its driver loaded. A wrapper that fails here is released, as no caller gets it.
+            try
+            {
+                this.wrapper.Init(this.ProviderName, this.DriverPath);
+                SetPin(pin);
+            }
+            catch
+            {
+                this.wrapper.Dispose();
+                throw;
+            }
         }
 
         private void SetPin(string pin)
@@ -69,9 +77,9 @@ namespace ZalsaNia.ESignPdf.Utils
                 {
                     Console.WriteLine(this.ProviderName + " smart card not found");
                     wrapper.Dispose();
-                    // With no tokens at all the whole process ends with exit code -1 rather than
-                    // returning an empty list.
-                    Environment.Exit(-1);
+                    // With no tokens at all the list is empty, so the factory goes on to the next
+                    // driver.
+                    return certificates;
                 }
 
                 foreach (Pkcs11TokenInfo tokenInfo in tokenInfoArray)
