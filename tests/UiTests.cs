@@ -3,10 +3,12 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using eCryptoUI;
 using Xunit;
 using ZalsaNia.Encrypt;
+using ZalsaNia.ESignPdf.Utils;
 using static Security.Tests.Support;
 
 namespace Security.Tests
@@ -39,6 +41,12 @@ namespace Security.Tests
             Assert.Equal(1, encryptor.selectDecryptedMethod(enc));
             Assert.True(encryptor.Decrypt(1, dec, null, ""));
             Assert.Equal("store", File.ReadAllText(dec));
+
+            // the smart-card filter that selectDecryptedMethod applies leaves the certificate's key usable
+            X509Certificate2 pfx = new X509Certificate2(Cert("good.pfx"), PfxPassword);
+            Assert.False(CertUtils.NotMicrosoftCspCertFilter(pfx));
+            byte[] key = ((RSACryptoServiceProvider)pfx.PublicKey.Key).Encrypt(new byte[] { 7 }, false);
+            Assert.Equal(new byte[] { 7 }, ((RSACryptoServiceProvider)pfx.PrivateKey).Decrypt(key, false));
         }
 
         [Fact]

@@ -192,8 +192,9 @@ namespace ZalsaNia.ESignPdf.Utils
 			// Whether the certificate is bean smart card's PIN file or it is USES KEY
 			if (HasPrivateKeyCertFilter(certificate))
 			{
-				// Disposing here releases the provider handle opened only for this check.
-				using (RSACryptoServiceProvider privateKeyProvider = (RSACryptoServiceProvider)certificate.PrivateKey)
+				// The key is the certificate's own cached one, so it is not disposed here: a later
+				// login or decryption with the same certificate still uses it.
+				RSACryptoServiceProvider privateKeyProvider = (RSACryptoServiceProvider)certificate.PrivateKey;
 				{
 					CspKeyContainerInfo cspInfo = privateKeyProvider.CspKeyContainerInfo;
 					String provider = cspInfo.ProviderName;
