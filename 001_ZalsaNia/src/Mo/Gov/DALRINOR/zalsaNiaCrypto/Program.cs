@@ -219,7 +219,7 @@ namespace Mo.Gov.DALRINOR.zalsaNiaCrypto
                 // Windows argument parsing leaves a trailing quote when an argument ends in
                 // backslash-quote, so "C:\dir\" arrives as C:\dir". The quote is stripped here
                 // before any path use.
-                if (args[i].LastIndexOf("\"") == (args[i].Length - 1))
+                if (args[i].Length > 0 && args[i].LastIndexOf("\"") == (args[i].Length - 1))
                 {
                     args[i] = args[i].Substring(0, args[i].Length - 1);
                 }
@@ -613,13 +613,13 @@ namespace Mo.Gov.DALRINOR.zalsaNiaCrypto
 
         /// <summary>
         /// Where '\' is the separator, a path that starts with '\' or '/' is taken as relative to the
-        /// working directory; elsewhere '/' starts a full path. The path must not be empty,
-        /// because Substring(0, 1) throws on an empty string.
+        /// working directory, except a network path that starts with two '\'; elsewhere '/' starts a
+        /// full path. The path must not be empty, because Substring(0, 1) throws on an empty string.
         /// </summary>
         private string chekRelativePath(string filename, string fileType)
         {
             string infilename = "";
-            if (Path.DirectorySeparatorChar == '\\' && (filename.Substring(0, 1) == "\\" || filename.Substring(0, 1) == "/"))
+            if (Path.DirectorySeparatorChar == '\\' && !filename.StartsWith(@"\\") && (filename.Substring(0, 1) == "\\" || filename.Substring(0, 1) == "/"))
             {
                 filename = Environment.CurrentDirectory + filename;
             }
@@ -674,7 +674,7 @@ namespace Mo.Gov.DALRINOR.zalsaNiaCrypto
                         return chkOutFile(outFile);
                     }
                 }
-                else if (Path.DirectorySeparatorChar == '\\' && (outFile.Substring(0, 1) == "\\" || outFile.Substring(0, 1) == "/"))
+                else if (Path.DirectorySeparatorChar == '\\' && !outFile.StartsWith(@"\\") && (outFile.Substring(0, 1) == "\\" || outFile.Substring(0, 1) == "/"))
                 {
                     if (Environment.CurrentDirectory != "")
                     {
