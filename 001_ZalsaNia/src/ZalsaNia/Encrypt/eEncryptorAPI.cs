@@ -218,7 +218,7 @@ namespace ZalsaNia.Encrypt {
                             MemoryStream memStreamEncrypt = new MemoryStream();
                             using (CryptoStream csEncrypt = new CryptoStream(memStreamEncrypt, encryptor, CryptoStreamMode.Write))
                             {
-                                using (FileStream fileIn = new FileStream(inFile, FileMode.Open))
+                                using (FileStream fileIn = new FileStream(inFile, FileMode.Open, FileAccess.Read))
                                     {
                                         fileIn.Seek(0, SeekOrigin.Begin);
                                         int numBlock = (aesManaged.BlockSize/8)*24*250;
@@ -331,7 +331,7 @@ namespace ZalsaNia.Encrypt {
                 aesManaged.Padding = PaddingMode.PKCS7;
 
                 // Decrypt the string    
-                using (FileStream fileIn = new FileStream(inFile, FileMode.Open)) 
+                using (FileStream fileIn = new FileStream(inFile, FileMode.Open, FileAccess.Read)) 
                 {
                     using (ICryptoTransform decryptor = aesManaged.CreateDecryptor(KeyDecrypted, aesManagedIV)) {
                         try {
@@ -394,6 +394,7 @@ namespace ZalsaNia.Encrypt {
                         }
                         catch (System.IO.IOException)
                         {
+                            DelFile(outFile);
                             Console.WriteLine("Cannot write the file");
                         }
                         catch (FormatException)
@@ -464,7 +465,7 @@ namespace ZalsaNia.Encrypt {
 
         // read the header of the encrypted file
         private void readFileHeader(string inFile) {
-            using (FileStream fileObj = new FileStream(inFile, FileMode.Open))
+            using (FileStream fileObj = new FileStream(inFile, FileMode.Open, FileAccess.Read))
             {
                 using (StreamReader jsonStream = new StreamReader(fileObj))
                 {
@@ -993,7 +994,7 @@ namespace ZalsaNia.Encrypt {
 
                 X509Certificate2 DecCert = GetDecCert();
 
-                if (encObj.certSN.Contains(DecCert.SerialNumber))
+                if (DecCert == null || encObj.certSN.Contains(DecCert.SerialNumber))
                 {
                     try
                     {

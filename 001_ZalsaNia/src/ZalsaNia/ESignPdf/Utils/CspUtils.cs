@@ -29,6 +29,7 @@ namespace ZalsaNia.ESignPdf.Utils
                 {
                     ret = new List<string>(names);
                 }
+                baseKey.Close();
             }
 
             return ret;
@@ -78,6 +79,7 @@ namespace ZalsaNia.ESignPdf.Utils
                             // providers are being tried.
                             cspParams.Flags = CspProviderFlags.NoPrompt;
                             RSACryptoServiceProvider csp = new RSACryptoServiceProvider(cspParams);
+                            csp.Dispose();
                             csp = (RSACryptoServiceProvider)x509.PrivateKey;
                             return csp;
                         }
