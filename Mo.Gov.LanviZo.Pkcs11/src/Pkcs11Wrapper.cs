@@ -16,7 +16,7 @@ namespace Mo.Gov.LanviZo.Pkcs11 {
 		private nint _issuers = IntPtr.Zero; // pkcs11h_certificate_id_list_t
         private nint _certs = IntPtr.Zero;		// pkcs11h_certificate_id_list_t
 		private nint _tokens = IntPtr.Zero;	// pkcs11h_token_id_list_t
-		private uint _logLevel = 3;
+		private uint _logLevel = Pkcs11.PKCS11H_LOG_INFO;
 		private bool initialized;
         private PinRequestCallbackHandler pinRequestHandler;
 
@@ -124,8 +124,7 @@ namespace Mo.Gov.LanviZo.Pkcs11 {
 
 		//  Token Info
 		private Pkcs11TokenInfo GetTokenInfo(pkcs11h_token_id_s token) {
-			nint ptr = IntPtr.Zero;
-			return new Pkcs11TokenInfo(token, ptr);
+			return new Pkcs11TokenInfo(token, IntPtr.Zero);
 		}
 
 		/// <summary>
@@ -193,7 +192,7 @@ namespace Mo.Gov.LanviZo.Pkcs11 {
 			
 			// The native library gets 1 when a handler confirmed the token is present, and 0
 			// otherwise.
-			return handlerProcessed ? 1 : 0;
+			return handlerProcessed ? Pkcs11.TRUE : Pkcs11.FALSE;
 		}
 
 		/// <summary>
@@ -221,9 +220,9 @@ namespace Mo.Gov.LanviZo.Pkcs11 {
 			// supplied.
 			if (handlerProcessed == true) {
 				Pkcs11.CopyPin (pin, pinBuf, pin_max);
-				return 1;
+				return Pkcs11.TRUE;
 			} else {
-				return 0;
+				return Pkcs11.FALSE;
 			}
 		}
 
@@ -260,7 +259,7 @@ namespace Mo.Gov.LanviZo.Pkcs11 {
 		{
 			FreeTokens ();
 			if (Pkcs11.pkcs11h_token_enumTokenIds (
-				reload ? 2u : 0u,
+				reload ? Pkcs11.PKCS11H_ENUM_METHOD_RELOAD : Pkcs11.PKCS11H_ENUM_METHOD_CACHE,
 				out _tokens
 				) != Pkcs11.CKR_OK) {
 				throw new Pkcs11Exception ("pkcs11h_token_enumTokenIds failed");
@@ -349,7 +348,6 @@ namespace Mo.Gov.LanviZo.Pkcs11 {
                 return null;
 
             Pkcs11CertificateList list = new Pkcs11CertificateList(_certs);
-            List<X509Certificate2> l = new List<X509Certificate2> ();
             StringBuilder sb = new StringBuilder();
 
             foreach (Pkcs11CertificateId cid in list.Items) {
@@ -439,9 +437,9 @@ namespace Mo.Gov.LanviZo.Pkcs11 {
 			if (tokenId != IntPtr.Zero) {
 				if (Pkcs11.pkcs11h_certificate_enumTokenCertificateIds (
 					tokenId,
-					reload ? 2u : 0u,
+					reload ? Pkcs11.PKCS11H_ENUM_METHOD_RELOAD : Pkcs11.PKCS11H_ENUM_METHOD_CACHE,
 					IntPtr.Zero,
-					3u,
+					Pkcs11.PKCS11H_PROMPT_MASK_ALLOW_ALL,
 					out _issuers,
 					out _certs
 					) != Pkcs11.CKR_OK) {
@@ -450,9 +448,9 @@ namespace Mo.Gov.LanviZo.Pkcs11 {
 			}
 
 			else if (Pkcs11.pkcs11h_certificate_enumCertificateIds (
-					reload ? 2u : 0u,
+					reload ? Pkcs11.PKCS11H_ENUM_METHOD_RELOAD : Pkcs11.PKCS11H_ENUM_METHOD_CACHE,
 					IntPtr.Zero,
-					3u,
+					Pkcs11.PKCS11H_PROMPT_MASK_ALLOW_ALL,
 					out _issuers,
 					out _certs) != Pkcs11.CKR_OK
 				) {
@@ -514,8 +512,8 @@ namespace Mo.Gov.LanviZo.Pkcs11 {
 			if (Pkcs11.pkcs11h_certificate_create (
 				id.Ptr,
 				IntPtr.Zero,
-				3u,
-				-1,
+				Pkcs11.PKCS11H_PROMPT_MASK_ALLOW_ALL,
+				Pkcs11.PKCS11H_PIN_CACHE_INFINITE,
 				out pkcs11Cert
 				) != Pkcs11.CKR_OK) {
 				throw new Pkcs11Exception("pkcs11h_certificate_create failed");
@@ -538,7 +536,7 @@ namespace Mo.Gov.LanviZo.Pkcs11 {
 				Pkcs11.pkcs11h_certificate_freeCertificate (pkcs11Cert);
 				// The code treats return value 1 as a cancelled prompt and reports it separately
 				// from other errors.
-				if (rv == 1u) {
+				if (rv == Pkcs11.CKR_CANCEL) {
 					throw new Pkcs11Exception("Cancelled by the user");
 				} else {
 					throw new Pkcs11Exception("Failed to get signature blob size. Error code=" + rv);
@@ -557,7 +555,7 @@ namespace Mo.Gov.LanviZo.Pkcs11 {
 				)) != Pkcs11.CKR_OK) {
 				Marshal.FreeCoTaskMem(sigPtr);
 				Pkcs11.pkcs11h_certificate_freeCertificate (pkcs11Cert);
-				if (rv == 1u) {
+				if (rv == Pkcs11.CKR_CANCEL) {
 					throw new Pkcs11Exception("Cancelled by the user");
 				} else {
 					throw new Pkcs11Exception("Failed to sign the data. Error code=" + rv);
@@ -566,8 +564,8 @@ namespace Mo.Gov.LanviZo.Pkcs11 {
 
 
 			byte[] sigBlob = new byte[sigMax];
-			System.Runtime.InteropServices.Marshal.Copy(sigPtr, sigBlob, 0, sigMax);
-			System.Runtime.InteropServices.Marshal.FreeCoTaskMem(sigPtr);
+			Marshal.Copy(sigPtr, sigBlob, 0, sigMax);
+			Marshal.FreeCoTaskMem(sigPtr);
 
 			if (Pkcs11.pkcs11h_certificate_freeCertificate (pkcs11Cert) != Pkcs11.CKR_OK) {
 				throw new Pkcs11Exception("pkcs11h_certificate_freeCertificate failed");
@@ -626,8 +624,8 @@ namespace Mo.Gov.LanviZo.Pkcs11 {
 			if (Pkcs11.pkcs11h_certificate_create (
 				id.Ptr,
 				IntPtr.Zero,
-				3u,
-				-1,
+				Pkcs11.PKCS11H_PROMPT_MASK_ALLOW_ALL,
+				Pkcs11.PKCS11H_PIN_CACHE_INFINITE,
 				out pkcs11Cert
 				) != Pkcs11.CKR_OK) {
 				throw new Pkcs11Exception("pkcs11h_certificate_create failed");
@@ -647,7 +645,7 @@ namespace Mo.Gov.LanviZo.Pkcs11 {
 				ref plainMax
 				)) != Pkcs11.CKR_OK) {
 				Pkcs11.pkcs11h_certificate_freeCertificate (pkcs11Cert);
-				if (rv == 1u) {
+				if (rv == Pkcs11.CKR_CANCEL) {
 					throw new Pkcs11Exception("Cancelled by the user");
 				} else {
 					throw new Pkcs11Exception("Failed to get signature blob size. Error code=" + rv);
@@ -666,7 +664,7 @@ namespace Mo.Gov.LanviZo.Pkcs11 {
 				)) != Pkcs11.CKR_OK) {
 				Marshal.FreeCoTaskMem(plainPtr);
 				Pkcs11.pkcs11h_certificate_freeCertificate (pkcs11Cert);
-				if (rv == 1u) {
+				if (rv == Pkcs11.CKR_CANCEL) {
 					throw new Pkcs11Exception("Cancelled by the user");
 				} else {
 					throw new Pkcs11Exception("Failed to sign the data. Error code=" + rv);
@@ -675,8 +673,8 @@ namespace Mo.Gov.LanviZo.Pkcs11 {
 
 
 			byte[] encryBlob = new byte[plainMax];
-			System.Runtime.InteropServices.Marshal.Copy(plainPtr, encryBlob, 0, plainMax);
-			System.Runtime.InteropServices.Marshal.FreeCoTaskMem(plainPtr);
+			Marshal.Copy(plainPtr, encryBlob, 0, plainMax);
+			Marshal.FreeCoTaskMem(plainPtr);
 
 			if (Pkcs11.pkcs11h_certificate_freeCertificate (pkcs11Cert) != Pkcs11.CKR_OK) {
 				throw new Pkcs11Exception("pkcs11h_certificate_freeCertificate failed");
@@ -730,10 +728,10 @@ namespace Mo.Gov.LanviZo.Pkcs11 {
 					providerName,
 					providerLocation,
 					Pkcs11.FALSE,
+					Pkcs11.PKCS11H_PRIVATEMODE_MASK_AUTO,
+					Pkcs11.PKCS11H_SLOTEVENT_METHOD_AUTO,
 					0,
-					0,
-					0,
-					0
+					Pkcs11.FALSE
 				)) != Pkcs11.CKR_OK) {
 					throw new Pkcs11Exception("Error Loading Provider. Err=" + rv);
 				}
