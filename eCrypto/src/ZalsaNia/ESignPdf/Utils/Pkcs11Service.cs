@@ -13,7 +13,7 @@ namespace ZalsaNia.ESignPdf.Utils
         /// Mechanism code handed to the wrapper before each Sign call; Sign always sets it, so
         /// callers cannot change it.
         /// </summary>
-        private const uint SignMechanism = 6;
+        private const uint SignMechanism = Pkcs11Wrapper.CKM_SHA1_RSA_PKCS;
 
         private string providerName;
         // The full path of the driver
