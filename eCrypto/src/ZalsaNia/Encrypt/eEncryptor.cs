@@ -81,9 +81,9 @@ namespace ZalsaNia.Encrypt
         }
 
         /// <summary>
-        /// Returns true only when all four string fields are set, so true means complete, not null.
+        /// Returns true only when all four string fields are set.
         /// </summary>
-        internal bool chkisNull()
+        internal bool chkComplete()
         {
             if ((this.certSN == null) ||
                 (this.keyEncrypted == null) ||

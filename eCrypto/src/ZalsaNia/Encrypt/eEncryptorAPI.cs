@@ -205,7 +205,7 @@ namespace ZalsaNia.Encrypt {
                     using (FileStream fileObj = new FileStream(outFile, FileMode.Create))
                     {
                         String dataLabel = "--------------------Data";
-                        dataLabel += RandomTenDigits() + "--------------------";
+                        dataLabel += RandomTwentyDigits() + "--------------------";
                         String jsonStr = encodeJson(encObj);
                         if (jsonStr != null)
                         {
@@ -279,8 +279,7 @@ namespace ZalsaNia.Encrypt {
                 throw new System.Security.Cryptography.CryptographicException("Error: Cannot load any cert!");
             }
 
-            Boolean bKeyTmp = deJsonObj.chkisNull();
-            if (bKeyTmp && rsaPrivateKey != null) {
+            if (deJsonObj.chkComplete() && rsaPrivateKey != null) {
 
                 byte[] encryptedKey = HexToByteAry(deJsonObj.keyEncrypted);
                 byte[] aesManagedIV = HexToByteAry(deJsonObj.aesManagedIV);
@@ -308,7 +307,7 @@ namespace ZalsaNia.Encrypt {
                 throw new System.Security.Cryptography.CryptographicException("Error: Cannot load any cert!");
             }
 
-            if (deJsonObj.chkisNull())
+            if (deJsonObj.chkComplete())
             {
                 byte[] encryptedKey = HexToByteAry(deJsonObj.keyEncrypted);
 
@@ -513,7 +512,7 @@ namespace ZalsaNia.Encrypt {
         }
 
         // to add a random number to the data label
-        private static string RandomTenDigits(){
+        private static string RandomTwentyDigits(){
             Random generator = new Random();
             StringBuilder time = new StringBuilder();
             for(int i = 0; i < 20; i++){
@@ -739,7 +738,7 @@ namespace ZalsaNia.Encrypt {
         // encode a header obj to json format
         internal static string encodeJson(EncryptorObject encObj) {
             string returnStr;
-            if (encObj.chkisNull()) {
+            if (encObj.chkComplete()) {
                 using (MemoryStream memStreamJson = new MemoryStream()) {
                     DataContractJsonSerializer serializer = new DataContractJsonSerializer(typeof(EncryptorObject));
                     serializer.WriteObject(memStreamJson, encObj);
@@ -838,7 +837,7 @@ namespace ZalsaNia.Encrypt {
                         string encryptStr = null;
 
                         String dataLabel = "--------------------Data";
-                        dataLabel += RandomTenDigits() + "--------------------";
+                        dataLabel += RandomTwentyDigits() + "--------------------";
                         String jsonStr = encodeJson(encObj);
                         if (jsonStr != null)
                         {
@@ -1040,7 +1039,7 @@ namespace ZalsaNia.Encrypt {
                     String dataStr2 = token[2];
                     String strToEncode = token[3];
 
-                    if (deJsonObj != null && deJsonObj.chkisNull() && dataStr1 != null && dataStr2 != null)
+                    if (deJsonObj != null && deJsonObj.chkComplete() && dataStr1 != null && dataStr2 != null)
                     {
 
                         if (!dataStr1.Contains(strToEncode))
