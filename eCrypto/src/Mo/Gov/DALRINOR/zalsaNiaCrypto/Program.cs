@@ -15,7 +15,7 @@ namespace Mo.Gov.DALRINOR.zalsaNiaCrypto
     /// whether existing outputs may be replaced and whether an existing "output" folder may be
     /// reused.
     /// </summary>
-    class myFunc
+    class CommandLine
     {
         bool overwriteFile;
         /// <summary>
@@ -236,7 +236,7 @@ namespace Mo.Gov.DALRINOR.zalsaNiaCrypto
                 printHelp();
                 return;
             }
-            // Only counts from 4 to 11 (including "-zalsania") can form a valid command. doFunc
+            // Only counts from 4 to 11 (including "-zalsania") can form a valid command. runCommand
             // then checks the exact combination of options for each count.
             switch (args.Length)
             {
@@ -251,7 +251,7 @@ namespace Mo.Gov.DALRINOR.zalsaNiaCrypto
                 case 9:
                 case 10:
                 case 11:
-                    doFunc(args);//file to be encrypted/decrypted;
+                    runCommand(args);//file to be encrypted/decrypted;
                     break;
                 case 2:
                 case 3:
@@ -285,7 +285,7 @@ namespace Mo.Gov.DALRINOR.zalsaNiaCrypto
         /// Every option that takes a value adds 2, so an odd count is only accepted together with
         /// -f.
         /// </summary>
-        private void doFunc(string[] args)
+        private void runCommand(string[] args)
         {
             // Overwrite is reset on every run and pushed to the encryptor, so the two always
             // agree.
@@ -530,14 +530,14 @@ namespace Mo.Gov.DALRINOR.zalsaNiaCrypto
         }
         private string[] rmHiddenFileFunc(string[] files)
         {
-            return Array.FindAll(files, new Predicate<string>(checkHiddenFile)).ToArray();
+            return Array.FindAll(files, new Predicate<string>(isVisibleFile)).ToArray();
         }
 
         /// <summary>
         /// Returns true for files to keep, that is, those without the Hidden attribute.
         /// rmHiddenFileFunc relies on this.
         /// </summary>
-        private bool checkHiddenFile(string filename)
+        private bool isVisibleFile(string filename)
         {
             FileAttributes filestatus = new FileAttributes();
             filestatus = File.GetAttributes(filename);
@@ -747,11 +747,11 @@ namespace Mo.Gov.DALRINOR.zalsaNiaCrypto
         /// </summary>
         static void Main(string[] args)
         {
-            myFunc executeFB = new myFunc();
+            CommandLine commandLine = new CommandLine();
 
             try
             {
-                executeFB.InputMethod(args);
+                commandLine.InputMethod(args);
             }
             catch (CryptographicException e)
             {
