@@ -195,14 +195,12 @@ namespace ZalsaNia.ESignPdf.Utils
 				// The key is the certificate's own cached one, so it is not disposed here: a later
 				// login or decryption with the same certificate still uses it.
 				RSACryptoServiceProvider privateKeyProvider = (RSACryptoServiceProvider)certificate.PrivateKey;
-				{
-					CspKeyContainerInfo cspInfo = privateKeyProvider.CspKeyContainerInfo;
-					String provider = cspInfo.ProviderName;
-					
-					// The comparison ignores case, so any provider whose name starts with
-					// "microsoft" is excluded.
-					flag = (provider != null) && !(provider.ToLower().StartsWith("microsoft"));
-				}
+				CspKeyContainerInfo cspInfo = privateKeyProvider.CspKeyContainerInfo;
+				String provider = cspInfo.ProviderName;
+				
+				// The comparison ignores case, so any provider whose name starts with
+				// "microsoft" is excluded.
+				flag = (provider != null) && !(provider.ToLower().StartsWith("microsoft"));
 			}
 			return flag;
 		}
