@@ -132,10 +132,9 @@ namespace eCryptoUI
         /// </summary>
         internal static void getP7BP7CCert(string filename)
         {
-            certs = null;
             certs = new List<X509Certificate2>();
 
-            string BassPart = "zalsaNia Root Certification Authority (G03)";
+            string rootCAName = "zalsaNia Root Certification Authority (G03)";
             X509Certificate2Collection list;
 
             list = new X509Certificate2Collection();
@@ -153,7 +152,7 @@ namespace eCryptoUI
 
             foreach (X509Certificate2 x509 in list)
             {
-                if (chkValidCert(x509) && !x509.Issuer.Contains(BassPart))
+                if (chkValidCert(x509) && !x509.Issuer.Contains(rootCAName))
                     certs.Add(x509);
             }
         }
