@@ -26,7 +26,7 @@ namespace Pkcs11Example
                 };
                 wrapper.Init("example", module);
 
-                // 1. tokens and their certificates
+                // tokens and their certificates
                 Pkcs11TokenInfo card = null;
                 X509Certificate2 cert = null;
                 foreach (Pkcs11TokenInfo token in wrapper.GetTokens())
@@ -43,22 +43,22 @@ namespace Pkcs11Example
                     }
                 }
 
-                // 2. log in and out
+                // log in and out
                 Console.WriteLine("login with PIN: " + (wrapper.Login(card, false, pin) == pin));
                 wrapper.Logout(card);
 
-                // 3. sign, verified with the certificate
+                // sign, verified with the certificate
                 wrapper.SignMethod = Pkcs11Wrapper.CKM_SHA1_RSA_PKCS;
                 byte[] signature = wrapper.Sign(cert, data);
                 RSACryptoServiceProvider publicKey = (RSACryptoServiceProvider)cert.PublicKey.Key;
                 Console.WriteLine("signature verifies: " + publicKey.VerifyData(data, new SHA1CryptoServiceProvider(), signature));
 
-                // 4. decrypt what the certificate's public key encrypted
+                // decrypt what the certificate's public key encrypted
                 wrapper.DecryMethod = Pkcs11Wrapper.CKM_RSA_PKCS;
                 byte[] encrypted = publicKey.Encrypt(data, false);
                 Console.WriteLine("decrypted: " + Encoding.ASCII.GetString(wrapper.Decry(cert, encrypted)));
 
-                // 5. the certificate id strings, saved and used again
+                // the certificate id strings, saved and used again
                 string cached = wrapper.GetCachedCertificateStrings();
                 Console.WriteLine("cached strings: " + cached);
                 wrapper.LoadCachedCertificateStrings(cached);
