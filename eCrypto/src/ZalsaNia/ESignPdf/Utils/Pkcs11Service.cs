@@ -22,7 +22,6 @@ namespace ZalsaNia.ESignPdf.Utils
 
         private List<X509Certificate2> certificates;
         private Pkcs11Wrapper wrapper;
-        private PinRequestHandler pinRequestHandler;
 
 
         internal string ProviderName { get { return this.providerName; } }
